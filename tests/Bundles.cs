@@ -48,13 +48,13 @@ static class Bundles
     }
 
     /// <summary>The path table: a serialized file (flag 4) and a resource after it.</summary>
-    internal static byte[] Nodes(int serializedSize, int resourceSize, long serializedAt = 0)
+    internal static byte[] Nodes(int serializedSize, int resourceSize)
     {
         var o = new MemoryStream();
         U32(o, 2);
         foreach (var (at, size, flags, name) in new[] {
-                     (serializedAt, serializedSize, 4u, "CAB-1"),
-                     (serializedAt + serializedSize, resourceSize, 0u, "CAB-1.resS") })
+                     (0, serializedSize, 4u, "CAB-1"),
+                     (serializedSize, resourceSize, 0u, "CAB-1.resS") })
         {
             U32(o, 0);
             U32(o, (uint)at);

@@ -28,9 +28,8 @@ public class PatcherTests : IDisposable
     {
         var sf = Bundles.SerializedFile(21, true, "clip", loadTypes);
         var data = sf.Concat(Bundles.Resource(resource, seed)).ToArray();
-        var path = Path.Combine(Paths.PluginPath, name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllBytes(path, Bundles.Build(data, Bundles.Nodes(sf.Length, resource), kind));
+        Directory.CreateDirectory(Path.GetDirectoryName(Plugin(name)));
+        File.WriteAllBytes(Plugin(name), Bundles.Build(data, Bundles.Nodes(sf.Length, resource), kind));
         return data;
     }
 

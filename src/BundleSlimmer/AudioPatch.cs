@@ -113,7 +113,6 @@ internal static class AudioPatch
 
     static void ReadString(Stream s)
     {
-        int c;
-        while ((c = s.ReadByte()) > 0) { }
+        while (s.ReadByte() > 0) { }
     }
 }
