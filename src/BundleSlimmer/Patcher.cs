@@ -167,11 +167,10 @@ public static class Patcher
 
             var r = Converter.Convert(path, temp, fixAudio);
             if (!r.Rewritten) return r;
-            // Checked before the original is deleted; any mismatch throws and keeps the original.
+            // Checked before the original is replaced; any mismatch throws and keeps the original.
             Converter.Verify(temp, r.Checksum, r.RawSize);
-            File.Delete(path);
-            // Between Delete and Move the bundle exists only as the temp file.
-            File.Move(temp, path);
+            // Swapped in one step, so a failed swap leaves the original in place for the catch below.
+            File.Replace(temp, path, null);
             return r;
         }
         catch (Exception e)
