@@ -197,7 +197,7 @@ internal static class Converter
             // Each block is sought to explicitly, since the decoder may read past its block's end.
             input.Position = pos;
             pos += b.BlockCompressed[i];
-            var kind = (uint)b.BlockFlags[i] & FlagCompressionMask;
+            var kind = b.BlockFlags[i] & FlagCompressionMask;
             if (kind == 1)
             {
                 // An LZMA block starts with 5 property bytes, so its payload is 5 bytes shorter
@@ -249,7 +249,7 @@ internal static class Converter
             {
                 // Blocks are contiguous after DataStart, so reading them in order needs no seeks.
                 var block = Decode(ReadExact(f, (int)b.BlockCompressed[i]),
-                    (uint)b.BlockFlags[i] & FlagCompressionMask, (int)b.BlockUncompressed[i]);
+                    b.BlockFlags[i] & FlagCompressionMask, (int)b.BlockUncompressed[i]);
                 crc = Crc.Update(crc, block, 0, block.Length);
                 size += block.Length;
             }
