@@ -165,18 +165,18 @@ internal static class Converter
                     info.WriteByte((byte)block.Flags);
                 }
                 info.Write(b.Nodes, 0, b.Nodes.Length);
-                var raw2 = info.ToArray();
-                var packed = new byte[Lz4.MaxOutput(raw2.Length)];
+                var rawInfo = info.ToArray();
+                var packed = new byte[Lz4.MaxOutput(rawInfo.Length)];
                 // The info is LZ4 compressed as one piece, matching the LZ4 block info bit in
                 // OutFlags.
-                var packedSize = Lz4.Compress(raw2, raw2.Length, packed, new int[1 << 16]);
+                var packedSize = Lz4.Compress(rawInfo, rawInfo.Length, packed, new int[1 << 16]);
                 o.Write(packed, 0, packedSize);
 
                 var end = o.Position;
                 o.Position = 0;
                 // Same strings and version as the placeholder, so the real header is exactly as
                 // long and overwrites it without moving data.
-                WriteHeader(o, b, end, (uint)packedSize, (uint)raw2.Length);
+                WriteHeader(o, b, end, (uint)packedSize, (uint)rawInfo.Length);
                 result.Checksum = chunks.Checksum;
             }
             result.Rewritten = true;
